@@ -40,8 +40,8 @@ namespace MegaDriveDrawSocketApp
 
             for (int i = 2; i < arguments.Length; i++)
             {
-                // values are in RGB of 0-777
-                if (!Int32.TryParse(arguments[i], out iTestVal) || iTestVal < 0 || iTestVal > 777)
+                // values are in RGB of 0-777, each digit 0-7
+                if (!Int32.TryParse(arguments[i], out iTestVal) || iTestVal < 0 || iTestVal > 777 || arguments[i].Any(c => c > '7'))
                 {
                     return false;
                 }
@@ -147,7 +147,7 @@ namespace MegaDriveDrawSocketApp
                     sb.Append("<EOF>");
 
                     // Encode the data string into a byte array.
-                    byte[] msg = Encoding.ASCII.GetBytes(sb.ToString());
+                    byte[] msg = Encoding.UTF8.GetBytes(sb.ToString());
 
                     // Send the data through the socket.
                     sender.Send(msg);
@@ -170,6 +170,10 @@ namespace MegaDriveDrawSocketApp
                 catch (Exception e)
                 {
                     Console.WriteLine("Unexpected exception : {0}", e.ToString());
+                }
+                finally
+                {
+                    sender.Close();
                 }
 
             }

@@ -1,6 +1,7 @@
 // Stand-in for the Mega Drive System Tray App, which receives the commands of MegaDriveDrawSocketApp
 // and drives the Mega Drive. This stand-in drives nothing: it prints each command it receives.
 using System;
+using System.IO;
 using System.Text;
 using System.Net.Sockets;
 using System.Net;
@@ -20,13 +21,13 @@ namespace SystemTrayApp
             {
                 using (TcpClient client = listener.AcceptTcpClient())
                 {
-                    NetworkStream stream = client.GetStream();
+                    StreamReader reader = new StreamReader(client.GetStream(), Encoding.UTF8);
                     StringBuilder sb = new StringBuilder(1024);
-                    byte[] buffer = new byte[1024];
+                    char[] buffer = new char[1024];
                     int read;
-                    while (!sb.ToString().Contains("<EOF>") && (read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                    while (!sb.ToString().Contains("<EOF>") && (read = reader.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        sb.Append(Encoding.ASCII.GetString(buffer, 0, read));
+                        sb.Append(buffer, 0, read);
                     }
                     Console.WriteLine(sb.ToString().Replace("<EOF>", "").TrimEnd());
                 }

@@ -41,7 +41,7 @@ namespace MegaDriveDrawSocketApp.Tests
                 }
                 using (TcpClient client = listener.AcceptTcpClient())
                 {
-                    return (output, new StreamReader(client.GetStream(), Encoding.ASCII).ReadToEnd());
+                    return (output, new StreamReader(client.GetStream(), Encoding.UTF8).ReadToEnd());
                 }
             }
             finally
@@ -100,7 +100,7 @@ namespace MegaDriveDrawSocketApp.Tests
             string folder = Directory.CreateTempSubdirectory("mega drive ").FullName;
             try
             {
-                string image = Path.Combine(folder, "sprite.png");
+                string image = Path.Combine(folder, "sprité.png");
                 File.WriteAllText(image, "");
                 Assert.Equal("drawsprite \"" + image + "\" 0 0 1 <EOF>", Send("drawsprite", image, "0", "0", "1").received);
 
